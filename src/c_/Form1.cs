@@ -698,6 +698,7 @@ namespace AutoFlats
 											if (checkCalibrate.Checked) cam.Calibrate();
 											// sleep expNow + 3 seconds
 											System.Threading.Thread.Sleep(Convert.ToInt32(expNow * 1000) + 3000);
+											if (backgroundWorker.CancellationPending) return;
 											// while camera busy
 											while (cam.CameraStatus != CameraStatusCode.csIdle)
 											{
@@ -712,7 +713,7 @@ namespace AutoFlats
 											{
 												if (checkInfinite.Checked)
 												{
-													string serFileName = folderBrowserDialog1.SelectedPath + "\\" +
+													string serFileName = folderBrowserDialog1.SelectedPath + System.IO.Path.DirectorySeparatorChar +
 														fileName.Text + "_" + nameFi +
 														"_bin" + binS + ".jpg";
 													if (System.IO.File.Exists(serFileName))
@@ -731,7 +732,7 @@ namespace AutoFlats
 												{
 													for (int num = cnt[bin, fi]; num < 1000; num++)
 													{
-														string serFileName = folderBrowserDialog1.SelectedPath + "\\" +
+														string serFileName = folderBrowserDialog1.SelectedPath + System.IO.Path.DirectorySeparatorChar +
 															fileName.Text + "_" + nameFi +
 															"_bin" + binS + "_" + num.ToString("00") + ".fit";
 														if (!System.IO.File.Exists(serFileName))
