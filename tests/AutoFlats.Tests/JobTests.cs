@@ -164,13 +164,11 @@ namespace AutoFlats.Tests
 		{
 			Form1 form = Ui.Open("Retry", "1", "RetryTime", "0.02", "ExpMin", "0.15");
 			Environment.SetEnvironmentVariable("MAXIM_FLUX", "200000");
-			Ui.Get<CheckedListBox>(form, "checkedListBox1").SetItemChecked(0, true);
-			Ui.Click(form, "buttonStart");
+			Ui.Start(form, "Red");
 			Ui.Until(delegate { return Ui.Log(form).Contains("Waiting 0:01sec"); }, 20);
 			Assert.Contains("Red bin1 Too bright", Ui.Log(form));
 			Environment.SetEnvironmentVariable("MAXIM_FLUX", "100000");
-			Ui.Until(delegate { return Ui.Get<Button>(form, "buttonStart").Enabled; }, 20);
-			Assert.Contains("Red bin1 L=20100 Saved 1 of 1", Ui.Log(form));
+			Assert.Contains("Red bin1 L=20100 Saved 1 of 1", Ui.Done(form, 20));
 			form.Close();
 		}
 
@@ -179,11 +177,10 @@ namespace AutoFlats.Tests
 		{
 			Form1 form = Ui.Open("Retry", "1", "RetryTime", "10", "ExpMin", "0.15");
 			Environment.SetEnvironmentVariable("MAXIM_FLUX", "200000");
-			Ui.Get<CheckedListBox>(form, "checkedListBox1").SetItemChecked(0, true);
-			Ui.Click(form, "buttonStart");
+			Ui.Start(form, "Red");
 			Ui.Until(delegate { return Ui.Log(form).Contains("Waiting 10:00sec"); }, 20);
 			Ui.Click(form, "buttonAbort");
-			Ui.Until(delegate { return Ui.Get<Button>(form, "buttonStart").Enabled; }, 3);
+			Ui.Done(form, 3);
 			Assert.False(Ui.Get<Button>(form, "buttonAbort").Enabled);
 			form.Close();
 		}
@@ -201,14 +198,13 @@ namespace AutoFlats.Tests
 			{
 				Form1 form = Ui.Open("Infinite", "1", "UploadFTP", "1", "FTPAddress", "ftp://127.0.0.1:" + port + "/",
 					"FTPUser", "flats", "FTPPassw", "secret", "FTPPassive", "1");
-				Ui.Get<CheckedListBox>(form, "checkedListBox1").SetItemChecked(0, true);
-				Ui.Click(form, "buttonStart");
+				Ui.Start(form, "Red");
 				Ui.Until(delegate { return Ui.Log(form).Contains("FTP upload:226"); }, 30);
 				byte[] jpeg = File.ReadAllBytes(Path.Combine(served, "fl_Red_bin1.jpg"));
 				Assert.Equal(new byte[] { 0xFF, 0xD8 }, new byte[] { jpeg[0], jpeg[1] });
 				Assert.True(File.Exists(Path.Combine(Ui.Folder, "fl_Red_bin1.jpg")));
 				Ui.Click(form, "buttonAbort");
-				Ui.Until(delegate { return Ui.Get<Button>(form, "buttonStart").Enabled; }, 10);
+				Ui.Done(form, 10);
 				form.Close();
 			}
 			finally

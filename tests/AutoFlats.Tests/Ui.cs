@@ -77,15 +77,28 @@ namespace AutoFlats.Tests
 		}
 
 		/// <summary>
-		/// Checks the filters, clicks Start and waits until Start is enabled again; returns the status log.
+		/// Checks the filters and clicks Start.
 		/// </summary>
-		public static string Run(Form1 form, int seconds, params string[] filters)
+		public static void Start(Form1 form, params string[] filters)
 		{
 			CheckedListBox list = Get<CheckedListBox>(form, "checkedListBox1");
 			foreach (string filter in filters) list.SetItemChecked(list.Items.IndexOf(filter), true);
 			Click(form, "buttonStart");
+		}
+
+		/// <summary>
+		/// Waits until Start is enabled again, at the end of the run; returns the status log.
+		/// </summary>
+		public static string Done(Form1 form, int seconds)
+		{
 			Until(delegate { return Get<Button>(form, "buttonStart").Enabled; }, seconds);
 			return Log(form);
+		}
+
+		public static string Run(Form1 form, int seconds, params string[] filters)
+		{
+			Start(form, filters);
+			return Done(form, seconds);
 		}
 
 		/// <summary>
