@@ -158,13 +158,22 @@ namespace AutoFlats.Tests
 			form.Close();
 		}
 
+		/// <summary>
+		/// Starts Red on a sky too bright for Min, with Retry in the given minutes, and waits for the countdown.
+		/// </summary>
+		private static Form1 WaitingToRetry(string minutes, string waiting)
+		{
+			Form1 form = Ui.Open("Retry", "1", "RetryTime", minutes, "ExpMin", "0.15");
+			Environment.SetEnvironmentVariable("MAXIM_FLUX", "200000");
+			Ui.Start(form, "Red");
+			Ui.Until(delegate { return Ui.Log(form).Contains(waiting); }, 20);
+			return form;
+		}
+
 		[Fact]
 		public void RetryWaitsThenShootsWhatIsNotDone()
 		{
-			Form1 form = Ui.Open("Retry", "1", "RetryTime", "0.02", "ExpMin", "0.15");
-			Environment.SetEnvironmentVariable("MAXIM_FLUX", "200000");
-			Ui.Start(form, "Red");
-			Ui.Until(delegate { return Ui.Log(form).Contains("Waiting 0:01sec"); }, 20);
+			Form1 form = WaitingToRetry("0.02", "Waiting 0:01sec");
 			Assert.Contains("Red bin1 Too bright", Ui.Log(form));
 			Environment.SetEnvironmentVariable("MAXIM_FLUX", "100000");
 			Assert.Contains("Red bin1 L=20100 Saved 1 of 1", Ui.Done(form, 20));
@@ -174,10 +183,7 @@ namespace AutoFlats.Tests
 		[Fact]
 		public void AbortStopsTheRun()
 		{
-			Form1 form = Ui.Open("Retry", "1", "RetryTime", "10", "ExpMin", "0.15");
-			Environment.SetEnvironmentVariable("MAXIM_FLUX", "200000");
-			Ui.Start(form, "Red");
-			Ui.Until(delegate { return Ui.Log(form).Contains("Waiting 10:00sec"); }, 20);
+			Form1 form = WaitingToRetry("10", "Waiting 10:00sec");
 			Ui.Click(form, "buttonAbort");
 			Ui.Done(form, 3);
 			Assert.False(Ui.Get<Button>(form, "buttonAbort").Enabled);
