@@ -601,7 +601,7 @@ namespace AutoFlats
 					System.Array names = (System.Array)cam.FilterNames;
 					if (names.Length == 0)
 					{
-						string[] arr = { "" };
+						string[] arr = { "No Filters" };
 						names = arr;
 					}
 

@@ -1,7 +1,7 @@
 // Stand-in for MaxIm DL's automation interface and its camera, a Windows host program and a device
 // that can't be had here. It holds only what Form1 calls. Frames are computed from the exposure,
 // the filter and the binning; its settings come from the environment:
-// MAXIM_FILTERS, the filter names, comma-separated (default Red,Green,Blue,Lum);
+// MAXIM_FILTERS, the filter names, comma-separated (default Red,Green,Blue,Lum; "," for no filter wheel);
 // MAXIM_FLUX, the light in ADU per second per pixel at bin 1 through the first filter (default 5000),
 // the filter at place k passing flux/(k+1).
 using System;
@@ -103,7 +103,7 @@ namespace MaxIm
 			get
 			{
 				string names = Environment.GetEnvironmentVariable("MAXIM_FILTERS");
-				return (names == null ? "Red,Green,Blue,Lum" : names).Split(',');
+				return (names == null ? "Red,Green,Blue,Lum" : names).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 			}
 		}
 
@@ -143,7 +143,13 @@ namespace MaxIm
 		public short Filter
 		{
 			get { return this.filter; }
-			set { this.filter = value; }
+			set
+			{
+				// slot 0 is the open position of a camera without a filter wheel
+				if (value < 0 || value >= Math.Max(((string[])this.FilterNames).Length, 1))
+					throw new ArgumentException("No filter in slot " + value);
+				this.filter = value;
+			}
 		}
 
 		public CameraStatusCode CameraStatus

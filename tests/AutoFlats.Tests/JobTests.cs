@@ -140,6 +140,19 @@ namespace AutoFlats.Tests
 			Assert.Equal(20100 - 32768, (short)(fits[2880] << 8 | fits[2881]));
 			Assert.Empty(Ui.Get<CheckedListBox>(form, "checkedListBox1").CheckedItems);
 			form.Close();
+			// a camera without a filter wheel shoots through slot 0, under the placeholder's name
+			Environment.SetEnvironmentVariable("MAXIM_FILTERS", ",");
+			try
+			{
+				form = Ui.Open();
+				Assert.Contains("No Filters bin1 L=20100 Saved 1 of 1", Ui.Run(form, 20));
+				Assert.True(File.Exists(Path.Combine(Ui.Folder, "fl_No Filters_bin1_00.fit")));
+				form.Close();
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("MAXIM_FILTERS", null);
+			}
 		}
 
 		[Fact]
