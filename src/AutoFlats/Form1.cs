@@ -591,9 +591,7 @@ namespace AutoFlats
 				ICCDCamera cam = ap.CCDCamera;
 				if (cam != null)
 				{
-					bool b = cam.LinkEnabled;
-					if (!b) cam.LinkEnabled = true;
-					b = cam.LinkEnabled;
+					if (!cam.LinkEnabled) cam.LinkEnabled = true;
 					cam.CoolerOn = true;
 
 					if (backgroundWorker.CancellationPending) return;
@@ -601,8 +599,7 @@ namespace AutoFlats
 					System.Array names = (System.Array)cam.FilterNames;
 					if (names.Length == 0)
 					{
-						string[] arr = { "No Filters" };
-						names = arr;
+						names = new string[] { "No Filters" };
 					}
 
 					// measuring bias level
@@ -859,7 +856,6 @@ namespace AutoFlats
 			int rank = arr.Rank;
 			// number of fractions = bayer matrix or color camera
 			double[] fr = { 0, 0, 0, 0 };
-			fr[0] = fr[1] = fr[2] = fr[3] = 0;
 			double sum = 0;
 			int w = arr.GetLength(0);
 			int h = arr.GetLength(1);
@@ -876,14 +872,10 @@ namespace AutoFlats
 				for (int i = hF; i < hW * 2 + hF; i += 2)
 					for (int j = hT; j < hT + hH * 2; j += 2)
 					{
-						Object obj = arr.GetValue(i, j);
-						fr[0] += Convert.ToSingle(obj);
-						obj = arr.GetValue(i + 1, j);
-						fr[1] += Convert.ToSingle(obj);
-						obj = arr.GetValue(i, j + 1);
-						fr[2] += Convert.ToSingle(obj);
-						obj = arr.GetValue(i + 1, j + 1);
-						fr[3] += Convert.ToSingle(obj);
+						fr[0] += Convert.ToSingle(arr.GetValue(i, j));
+						fr[1] += Convert.ToSingle(arr.GetValue(i + 1, j));
+						fr[2] += Convert.ToSingle(arr.GetValue(i, j + 1));
+						fr[3] += Convert.ToSingle(arr.GetValue(i + 1, j + 1));
 					}
 			}
 			// process color image
@@ -893,10 +885,7 @@ namespace AutoFlats
 				for (int i = hF; i < hW + hF; i++)
 					for (int j = hT; j < hT + hH; j++)
 						for (int k = 0; k < frN; k++)
-						{
-							Object obj = arr.GetValue(i, j, k);
-							fr[k] += Convert.ToSingle(obj);
-						}
+							fr[k] += Convert.ToSingle(arr.GetValue(i, j, k));
 			}
 			// calculate average depending on source and color matrix checkbox
 			for (int i = 0; i < frN; i++)
@@ -993,9 +982,7 @@ namespace AutoFlats
 				ICCDCamera cam = ap.CCDCamera;
 				if (cam != null)
 				{
-					bool b = cam.LinkEnabled;
-					if (!b) cam.LinkEnabled = true;
-					b = cam.LinkEnabled;
+					if (!cam.LinkEnabled) cam.LinkEnabled = true;
 					System.Array names = (System.Array)cam.FilterNames;
 					if (names.Length == 0)
 						this.checkedListBox1.Items.Add("No Filters", true);
@@ -1006,8 +993,7 @@ namespace AutoFlats
 					{
 						this.biasVal[bin] = -1;
 						String s = (bin + 1).ToString();
-						bool b1 = Convert.ToString(appKey.GetValue("Binning" + s, "1")) == "1";
-						this.checkedListBining.Items.Add(s + "x", b1);
+						this.checkedListBining.Items.Add(s + "x", Convert.ToString(appKey.GetValue("Binning" + s, "1")) == "1");
 					}
 					for (int i = 0; i < names.Length; i++)
 						this.checkedListBox1.Items.Add((string)names.GetValue(i), false);
@@ -1061,11 +1047,11 @@ namespace AutoFlats
 			if (checkedListBox1.SelectedIndex > 0)
 			{
 				// store values
-				int indexUp = (int)checkedListBox1.SelectedIndex;
+				int indexUp = checkedListBox1.SelectedIndex;
 				int indexDn = indexUp - 1;
 				bool checkUp = checkedListBox1.GetItemChecked(indexUp);
 				bool checkDn = checkedListBox1.GetItemChecked(indexDn);
-				Object obj = (Object)this.checkedListBox1.Items[indexUp];
+				Object obj = this.checkedListBox1.Items[indexUp];
 				// exchange lines
 				checkedListBox1.Items[indexUp] = checkedListBox1.Items[indexDn];
 				checkedListBox1.Items[indexDn] = obj;
@@ -1079,7 +1065,7 @@ namespace AutoFlats
 
 		private void buttonDown_Click(object sender, System.EventArgs e)
 		{
-			int item = (int)checkedListBox1.SelectedIndex;
+			int item = checkedListBox1.SelectedIndex;
 			if (item >= 0 && item < checkedListBox1.Items.Count - 1)
 			{
 				// store values
@@ -1087,7 +1073,7 @@ namespace AutoFlats
 				int indexDn = indexUp + 1;
 				bool checkUp = checkedListBox1.GetItemChecked(indexUp);
 				bool checkDn = checkedListBox1.GetItemChecked(indexDn);
-				Object obj = (Object)this.checkedListBox1.Items[indexUp];
+				Object obj = this.checkedListBox1.Items[indexUp];
 				// exchange lines
 				checkedListBox1.Items[indexUp] = checkedListBox1.Items[indexDn];
 				checkedListBox1.Items[indexDn] = obj;
