@@ -12,7 +12,7 @@ using Xunit;
 namespace AutoFlats.Tests
 {
 	/// <summary>
-	/// One test a job of shared/JOBS.md, through Form1 as Program starts it.
+	/// One test for each job of the program, through Form1 as Program starts it.
 	/// </summary>
 	public class JobTests
 	{
